@@ -12,7 +12,7 @@ namespace BiDiBLib
     {
 
         private Thread BiDiBNetUDPClient_Thread;
-        private NetOutClientMessageQueue<NetOutClientMessageQueueItem> MessageQueueClientNetOut = new NetOutClientMessageQueue<NetOutClientMessageQueueItem>();
+        private NetOutClientMessageQueue<NetOutMessageQueueItem> MessageQueueClientNetOut = new NetOutClientMessageQueue<NetOutMessageQueueItem>();
 
         public int _udp_port = 62875;
         public byte[] adr = new byte[4];
@@ -80,7 +80,7 @@ namespace BiDiBLib
             return BiDiBNetUDPClient_Thread.IsAlive;
         }
 
-        public void PostMessage(NetOutClientMessageQueueItem message)
+        public void PostMessage(NetOutMessageQueueItem message)
         {
             MessageQueueClientNetOut.Submit(message);
         }
@@ -117,7 +117,7 @@ namespace BiDiBLib
 
         public void MsgToQueue(byte[] msgb, int len)
         {
-            NetOutClientMessageQueueItem msgqi = new NetOutClientMessageQueueItem();
+            NetOutMessageQueueItem msgqi = new NetOutMessageQueueItem();
             msgqi.len = (byte)len;
             msgqi.msg = msgb;
 
@@ -183,7 +183,7 @@ namespace BiDiBLib
         private void MessageQueue_Enqueued_client(object sender, EventArgs e)
         {
             string infostr;
-            NetOutClientMessageQueueItem NetOutQI_client = new NetOutClientMessageQueueItem();
+            NetOutMessageQueueItem NetOutQI_client = new NetOutMessageQueueItem();
             while (MessageQueueClientNetOut.Count() > 0)
             {
                 NetOutQI_client = MessageQueueClientNetOut.GetMessage();
