@@ -132,7 +132,7 @@ namespace BiDiBLib
             bool lengthvalid = false;
             byte msglength;
             byte[] tmp_msg = new byte[64];
-            int i = 0; int j = 0; int msgnr = 1;
+            int i = 4; int j = 0; int msgnr = 1;
 
             while ((!stillgoing) && (i < msg.Length))
             {
@@ -251,6 +251,7 @@ namespace BiDiBLib
                 {
                     ClientSocket.EndReceive(ar);  // ist noch nötig, auch wenn receivedbytes nicht ausgewertet wird.
                 }
+                else return;    // Abort closed the socket
             }
             // keep alive, test for valid message from BiDiBNet Server
             if ((clientdata[4] == 254) && (clientdata[5] == 254) && (clientdata[6] == 254))

@@ -54,7 +54,7 @@ namespace BiDiBLib
         public void Abort()
         {
             StillReading = false;
-            if (ServerSocket.Connected) ServerSocket.Close();
+            ServerSocket.Close();
             MessageQueueNetOut.Close();
             BiDiBNetUDPServer_Thread.Abort();
         }
@@ -117,7 +117,15 @@ namespace BiDiBLib
             string msgstr;
             IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
             EndPoint tmpRemote = (EndPoint)sender;
-            ServerSocket.EndReceiveFrom(ar, ref tmpRemote);
+            try
+            {
+                ServerSocket.EndReceiveFrom(ar, ref tmpRemote);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Abort closed the socket
+                return;
+            }
             if (!ClientConected)
             {
                 ClientEP = (IPEndPoint)tmpRemote;
@@ -168,7 +176,7 @@ namespace BiDiBLib
             bool mstart = false;
             byte len;
             byte[] msgin = new byte[64];
-            int stelle = 0;
+            int stelle = 4;
             int msgzeit = 0;
             int msgcount = 1;
 
@@ -243,7 +251,7 @@ namespace BiDiBLib
             int i = 0;
             msgstart = 0;
             msgstop = 0;
-            for (i = 0; i < msg.Length; i++)
+            for (i = 4; i < msg.Length; i++)
             {
                 if (msg[i] == 0xfe && start == false)
                 {
@@ -431,8 +439,6 @@ namespace BiDiBLib
             netmsg[n++] = (byte)(session_key_main - 256 * netmsg[n - 1]);
             netmsg[n++] = (byte)(sequence_out / 256);
             netmsg[n++] = (byte)(sequence_out - 256 * netmsg[n - 1]);
-            sequence_out++;
-            if (sequence_out > 65535) sequence_out = 0;
             BN = 0;
             i = msgb[0];
             netmsg[n++] = 0xfe;
@@ -454,6 +460,8 @@ namespace BiDiBLib
 
             if (ClientEP != null || sim == true)
             {
+                sequence_out++;
+                if (sequence_out > 65535) sequence_out = 0;
                 if (sim == false)
                 {
                     ServerSocket.BeginSendTo(bout, 0, bout.Length, SocketFlags.None, ClientEP, new AsyncCallback(OnSend), ClientEP);
