@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using BiDiBLib;
@@ -89,6 +90,84 @@ public class NetUDPTests
         {
             client.Abort();
             server.Abort();
+        }
+    }
+
+    // A datagram: session key 0, sequence number, then MSG_SYS_PING carrying the sequence number.
+    static byte[] Datagram(int sequence)
+    {
+        return new byte[] { 0, 0, (byte)(sequence >> 8), (byte)sequence, 0xfe, 0x04, 0x00, 0x00, 0x07, (byte)sequence, 0xfe };
+    }
+
+    static void Send(UdpClient peer, IPEndPoint to, params int[] sequences)
+    {
+        foreach (int sequence in sequences) peer.Send(Datagram(sequence), 11, to);
+    }
+
+    [Fact]
+    public void Server_PassesMessagesOnInSequence_AndGoesOnAfterLossAndABrokenDatagram()
+    {
+        TestFiles.EndBaseDirectoryWithSeparator();
+        var server = new BiDiBNetUDPServerHandler { _udp_port = 62915, BiDiBClientHandler = true };
+        var passed = new List<int>();
+        var serverText = new List<string>();
+        server.NewMessage += (s, e) => { lock (passed) if (e._newmessageparam[0] == 7) passed.Add(e._newmessageparam[6]); };
+        server.TxtMessage += (s, e) => { lock (serverText) serverText.Add(e._newmessage); };
+        var to = new IPEndPoint(IPAddress.Loopback, 62915);
+        using (var peer = new UdpClient())
+        {
+            try
+            {
+                server.Start();
+                TestFiles.WaitFor(() => serverText.Any(t => t.Contains("Waiting for a client")));
+                // the client's numbers start at 5; then 6 and 8 come late, and 10 is lost
+                Send(peer, to, 5);
+                TestFiles.WaitFor(() => passed.Contains(5));
+                Send(peer, to, 7, 9, 6, 8, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20);
+                byte[] noClosingFrameMarker = Datagram(21).Take(10).ToArray();
+                peer.Send(noClosingFrameMarker, 10, to);
+                Send(peer, to, 22);
+                TestFiles.WaitFor(() => passed.Contains(22));
+                Assert.Equal(new[] { 5, 6, 7, 8, 9, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 22 }, passed);
+            }
+            finally
+            {
+                server.Abort();
+            }
+        }
+    }
+
+    [Fact]
+    public void Client_GoesOnAfterARefusedPort_AndPassesMessagesOnInSequence()
+    {
+        TestFiles.EndBaseDirectoryWithSeparator();
+        var client = new BiDiBNetUDPClientHandler { _udp_port = 62916, BiDiBClientHandler = true };
+        var passed = new List<int>();
+        client.NewMessage += (s, e) => { lock (passed) passed.Add(e._newmessageparam[5]); };
+        byte[] getMagic = { 0xfe, 0x03, 0x00, 0x00, 0x01, 0xfe };
+        try
+        {
+            client.Start();
+            client.SetEnqueuedEventRoutine();
+            TestFiles.WaitFor(() => client.ClientSocket != null && client.ClientSocket.Connected);
+            // nothing listens on the port yet: the receive ends with "connection refused"
+            client.MsgToQueue(getMagic, 6);
+            TestFiles.WaitFor(() => !client.ClientSocket.Connected);
+            using (var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 62916)))
+            {
+                server.Client.ReceiveTimeout = 5000;
+                client.MsgToQueue(getMagic, 6);
+                IPEndPoint to = null;
+                server.Receive(ref to);
+                // 1 and 3 come late, 5 is lost
+                Send(server, to, 0, 2, 4, 1, 3, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15);
+                TestFiles.WaitFor(() => passed.Contains(15));
+                Assert.Equal(new[] { 0, 1, 2, 3, 4, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 }, passed);
+            }
+        }
+        finally
+        {
+            client.Abort();
         }
     }
 

@@ -58,9 +58,12 @@ namespace BiDiBLib
 
 		private bool IsBlocking;
 
+		private bool IsClosed;
+
 		private object LockObject = new object();
 		public void Close()
 		{
+			IsClosed = true;
 			FWaitHandle.Set();
 		}
 
@@ -90,7 +93,7 @@ namespace BiDiBLib
 				if (MessageQueue.Count > 0) retMsg = MessageQueue.Dequeue();
 				// The handle is reset only after the last item is taken, so a consumer keeps
 				// running without waiting while items remain.
-				if (this.IsBlocking && MessageQueue.Count < 1) FWaitHandle.Reset();
+				if (this.IsBlocking && MessageQueue.Count < 1 && !IsClosed) FWaitHandle.Reset();
 				return retMsg;
 			}
 		}

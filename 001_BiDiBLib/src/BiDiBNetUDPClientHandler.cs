@@ -66,10 +66,7 @@ namespace BiDiBLib
             StillReading = false;
             if (ClientSocket != null)
             {
-                if (ClientSocket.Connected)
-                {
-                    ClientSocket.Close();
-                }
+                ClientSocket.Close();
             }
             MessageQueueClientNetOut.Close();
             BiDiBNetUDPClient_Thread.Abort();
@@ -247,9 +244,23 @@ namespace BiDiBLib
 
             if (ClientSocket != null)
             {
-                if (ClientSocket.Connected)
+                // Abort ends the reading; after a socket error Connected is false, but reading goes on
+                if (StillReading)
                 {
-                    ClientSocket.EndReceive(ar);  // ist noch nötig, auch wenn receivedbytes nicht ausgewertet wird.
+                    try
+                    {
+                        ClientSocket.EndReceive(ar);  // ist noch nötig, auch wenn receivedbytes nicht ausgewertet wird.
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        return;     // Abort closed the socket
+                    }
+                    catch (SocketException)
+                    {
+                        // e.g. the server's port is not open (yet): wait for the next datagram
+                        ClientSocket.BeginReceiveFrom(clientdata, 0, clientdata.Length, SocketFlags.None, ref ServerEP, new AsyncCallback(this.OnReceiveClient), null);
+                        return;
+                    }
                 }
                 else return;    // Abort closed the socket
             }
@@ -271,19 +282,29 @@ namespace BiDiBLib
 
                 sequence_in = (clientdata[2] * 256) + clientdata[3];
 
+                // slot 0 of MsgBuffer waits for LastGoodSequence + 1, slot 1 for the one after, ...
+                // SendMsgBuffer sets LastGoodSequence to the last message it passes on.
                 if ((sequence_in - LastGoodSequence) <= 1)
                 {
                     int i = 0;
                     PutToMsgBuffer(i, clientdata);
                     SendMsgBuffer(adr);
-                    LastGoodSequence = sequence_in;
                 }
                 else
                 {
                     int i = sequence_in - LastGoodSequence;
-                    if ((i >= 0) && (i < MsgBuffer.Length))
+                    if ((i >= 0) && (i <= MsgBuffer.Length))
                     {
-                        PutToMsgBuffer(i, clientdata);
+                        PutToMsgBuffer(i - 1, clientdata);
+                    }
+                    else
+                    {
+                        // the missing ones are lost: the waiting ones go out first, then this one
+                        int waiting = 0;
+                        for (i = 0; i < MsgBuffer.Length; i++)
+                            if (MsgBuffer[i][0] != 254) { byte[] b = MsgBuffer[waiting]; MsgBuffer[waiting] = MsgBuffer[i]; MsgBuffer[i] = b; SequenceBuffer[waiting++] = SequenceBuffer[i]; }
+                        PutToMsgBuffer(waiting, clientdata);
+                        SendMsgBuffer(adr);
                     }
                 }
             }
@@ -398,6 +419,8 @@ namespace BiDiBLib
                 }
                 MsgBuffer[j][0] = 254; j++;
             }
+            // the ones still waiting move up to the slots of their new distance
+            for (int i = j; i < 10; i++) { byte[] b = MsgBuffer[i - j]; MsgBuffer[i - j] = MsgBuffer[i]; MsgBuffer[i] = b; SequenceBuffer[i - j] = SequenceBuffer[i]; }
         }
 
         private void PutToMsgBuffer(int bufferindex, byte[] msg)

@@ -126,10 +126,18 @@ namespace BiDiBLib
                 // Abort closed the socket
                 return;
             }
+            catch (SocketException)
+            {
+                // e.g. the client went away: wait for the next datagram
+                ServerSocket.BeginReceiveFrom(serverdata, 0, serverdata.Length, SocketFlags.None, ref tmpRemote, new AsyncCallback(OnReceive), tmpRemote);
+                return;
+            }
             if (!ClientConected)
             {
                 ClientEP = (IPEndPoint)tmpRemote;
                 ClientConected = true;
+                // the client's first datagram tells where its sequence numbers start
+                LastGoodSequence = serverdata[2] * 256 + serverdata[3] - 1;
                 msgstr = "%%INFO: Client connected " + ClientEP.ToString() + "\n";
                 OnTxtMessage(msgstr, adr, true, true);
             }
@@ -147,16 +155,27 @@ namespace BiDiBLib
                         msgstr = MakeMsgOutStr(serverdata, "IN(N)  : ");
                         OnTxtMessage(msgstr, adr, true, true);
 
+                        // slot 0 of MsgBuffer waits for LastGoodSequence + 1, slot 1 for the one after, ...
                         int sequence_diff = sequence_in - LastGoodSequence;
                         if (sequence_diff <= 1)
                         {
                             sequence_diff = 0;
+                            LastGoodSequence = sequence_in - 1;
                             PutToMsgBuffer(sequence_diff, serverdata);
+                            SendMsgBuffer(adr);
+                        }
+                        else if (sequence_diff <= MsgBuffer.Length)
+                            PutToMsgBuffer(sequence_diff - 1, serverdata);
+                        else
+                        {
+                            // the missing ones are lost: the waiting ones go out first, then this one
+                            int waiting = 0;
+                            for (int i = 0; i < MsgBuffer.Length; i++)
+                                if (MsgBuffer[i][0] != 0xfe) { byte[] b = MsgBuffer[waiting]; MsgBuffer[waiting++] = MsgBuffer[i]; MsgBuffer[i] = b; }
+                            PutToMsgBuffer(waiting, serverdata);
                             SendMsgBuffer(adr);
                             LastGoodSequence = sequence_in;
                         }
-                        else if (sequence_diff < MsgBuffer.Length)
-                            PutToMsgBuffer(sequence_diff, serverdata);
                     }
                 }
             }
@@ -180,7 +199,7 @@ namespace BiDiBLib
             int msgzeit = 0;
             int msgcount = 1;
 
-            while (ende == false && stelle < msg.Length)
+            while (ende == false && stelle + 1 < msg.Length)
             {
                 if (linestart)
                 {
@@ -240,7 +259,10 @@ namespace BiDiBLib
                 if (session_key_main == 0 && !BiDiBClientHandler) OnNewMessage(adr, tmpstr, MsgBuffer[counter]);
                 MsgBuffer[counter][0] = 0xfe;
                 counter++;
+                LastGoodSequence++;
             }
+            // the ones still waiting move up to the slots of their new distance
+            for (int i = counter; i < 10; i++) { byte[] b = MsgBuffer[i - counter]; MsgBuffer[i - counter] = MsgBuffer[i]; MsgBuffer[i] = b; }
         }
 
         private void PutToMsgBuffer(int bufferindex, byte[] msg)
