@@ -143,7 +143,7 @@ namespace BiDiBLibBeispiel
                         ss =  BiDiBMsg.GetMsgString(BiDiBMsg.MsgFiFo[BiDiBMsg.MsgTail][msgi]);
                         RTBLog.Text = RTBLog.Text +
                             "IN --- : " + ss + " " + 
-                             BiDiBMsg.HexByteToBoxSub(BiDiBMsg.MsgFiFo[BiDiBMsg.MsgTail],1,GlobalMsg.MsgLen) + "\n";
+                             BiDiBMsg.HexByteToBoxSub(BiDiBMsg.MsgFiFo[BiDiBMsg.MsgTail],GlobalMsg.MsgStart,GlobalMsg.MsgLen) + "\n";
                     }
 
                     // The type is read before msgi++, so the pos passed on is the index of the
@@ -246,11 +246,11 @@ namespace BiDiBLibBeispiel
             {
                 try
                 {
-                    // Only IOException is caught here. BiDiBIsActive is set to true below only if
-                    // the port actually opened.
+                    // A port that is missing, in use or wrongly named shows the dialog below.
+                    // BiDiBIsActive is set to true below only if the port actually opened.
                     BiDiBMsg.BiDiBSerPort.BiDiBPort.Open();
                 }
-                catch (System.IO.IOException)
+                catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
                 {
                     BiDiBMsg.BiDiBIsActive = false;
                     // The German text is the default and is replaced with English when delang is
