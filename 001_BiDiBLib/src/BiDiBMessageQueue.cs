@@ -23,11 +23,7 @@ namespace BiDiBLib
 		public byte CommandForTread { get; set; } //0: Nichts zu tun, 1: Timeout /2: Ack /3: Nack /4: Reset /5: Quit /6: Create Device 
         }
 
-	/// <summary>
-	/// The type parameter is named MessageQueueItem and hides the class of that name, so inside
-	/// this class it means any type, not the class above.
-	/// </summary>
-	public class BiDiBMessageQueue<MessageQueueItem> // Generische Message-Queue / Libraryklasse für BiDiB-Projekt
+	public class BiDiBMessageQueue<T> // Generische Message-Queue / Libraryklasse für BiDiB-Projekt
         {
 		public BiDiBMessageQueue()
 			: this(true)
@@ -39,7 +35,7 @@ namespace BiDiBLib
 			this.IsBlocking = blocking;
 		}
 
-		private Queue<MessageQueueItem> MessageQueue = new Queue<MessageQueueItem>();
+		private Queue<T> MessageQueue = new Queue<T>();
 		private EventWaitHandle FWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
 		
 		public EventWaitHandle WaitHandle
@@ -67,7 +63,7 @@ namespace BiDiBLib
 			FWaitHandle.Set();
 		}
 
-		public void Submit(MessageQueueItem msg)
+		public void Submit(T msg)
 		{
 			lock (LockObject)
 			{
@@ -79,15 +75,15 @@ namespace BiDiBLib
 			OnEnqueued();
 		}
 
-		public MessageQueueItem GetMessage()
+		public T GetMessage()
 		{
 			// In blocking mode the call waits until Submit or Close sets the handle; after Close
 			// it returns the default value once the queue is empty instead of waiting.
 			if (this.IsBlocking) this.FWaitHandle.WaitOne();
-			MessageQueueItem retMsg;
+			T retMsg;
 			// A non-blocking call on an empty queue returns the default value, null for reference
 			// types.
-			retMsg = default(MessageQueueItem);
+			retMsg = default(T);
 			lock (LockObject)
 			{
 				if (MessageQueue.Count > 0) retMsg = MessageQueue.Dequeue();
@@ -100,12 +96,10 @@ namespace BiDiBLib
 
 		public int Count()
 		{
-			int queueCount=0;
 			lock (LockObject)
 			{
-				queueCount = MessageQueue.Count;
+				return MessageQueue.Count;
 			}
-			return queueCount;
 		}
 
 		public void Clear()
@@ -116,7 +110,7 @@ namespace BiDiBLib
 			}
 		}
 
-		public void Clear(Func<MessageQueueItem, bool> removalCriterion)
+		public void Clear(Func<T, bool> removalCriterion)
 		{
 			lock (LockObject)
 			{
@@ -124,21 +118,21 @@ namespace BiDiBLib
 			}
 		}
 
-		private static void Clear(Queue<MessageQueueItem> queue)
+		private static void Clear(Queue<T> queue)
 		{
 			queue.Clear();
 		}
 
-		private static void Clear(Queue<MessageQueueItem> queue,
-			Func<MessageQueueItem, bool> removalCriterion)
+		private static void Clear(Queue<T> queue,
+			Func<T, bool> removalCriterion)
 		{
 			// A null criterion removes everything, the same as Clear().
 			if (removalCriterion == null) { queue.Clear(); return; }
 			// Kept items are moved through a temporary queue so their original order is preserved.
-			Queue<MessageQueueItem> tempQueue = new Queue<MessageQueueItem>();
+			Queue<T> tempQueue = new Queue<T>();
 			while (queue.Count > 0)
 			{
-				MessageQueueItem item = queue.Dequeue();
+				T item = queue.Dequeue();
 				if (!removalCriterion(item)) tempQueue.Enqueue(item);
 			}
 			while (tempQueue.Count > 0) queue.Enqueue(tempQueue.Dequeue());

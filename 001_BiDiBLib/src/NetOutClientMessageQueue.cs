@@ -4,9 +4,9 @@ using System.Threading;
 
 namespace BiDiBLib
 {
-    public class NetOutClientMessageQueue<NetOutClientMessageQueueItem>
+    public class NetOutClientMessageQueue<T>
     {
-        private Queue<NetOutClientMessageQueueItem> MessageQueueClientNetOut = new Queue<NetOutClientMessageQueueItem>();
+        private Queue<T> MessageQueueClientNetOut = new Queue<T>();
 
         private EventWaitHandle FWaitHandle;
         private object LockObject = new object();
@@ -43,7 +43,7 @@ namespace BiDiBLib
             FWaitHandle.Set();
         }
 
-        public void Submit(NetOutClientMessageQueueItem msg)
+        public void Submit(T msg)
         {
             lock (LockObject)
             {
@@ -53,7 +53,7 @@ namespace BiDiBLib
             OnEnqueued();
         }
 
-        public NetOutClientMessageQueueItem GetMessage()
+        public T GetMessage()
         {
 
             if (IsBlocking)
@@ -61,13 +61,13 @@ namespace BiDiBLib
                 FWaitHandle.WaitOne();
             }
 
-            NetOutClientMessageQueueItem o = default(NetOutClientMessageQueueItem);
+            T o = default(T);
 
             lock (LockObject)
             {
                 if (MessageQueueClientNetOut.Count > 0)
                 {
-                    o = (NetOutClientMessageQueueItem)MessageQueueClientNetOut.Dequeue();
+                    o = MessageQueueClientNetOut.Dequeue();
                 }
 
                 if ((IsBlocking) && (MessageQueueClientNetOut.Count < 1))
@@ -94,7 +94,7 @@ namespace BiDiBLib
             }
         }
 
-        public void Clear(Func<NetOutClientMessageQueueItem, bool> removalCriterion)
+        public void Clear(Func<T, bool> removalCriterion)
         {
             lock (LockObject)
             {
@@ -102,12 +102,12 @@ namespace BiDiBLib
             }
         }
 
-        static void Clear(Queue<NetOutClientMessageQueueItem> queue)
+        static void Clear(Queue<T> queue)
         {
             queue.Clear();
         }
 
-        static void Clear(Queue<NetOutClientMessageQueueItem> queue, Func<NetOutClientMessageQueueItem, bool> removalCriterion)
+        static void Clear(Queue<T> queue, Func<T, bool> removalCriterion)
         {
             if (removalCriterion == null)
             {
@@ -116,7 +116,7 @@ namespace BiDiBLib
             else
             {
                 // Probably not the most efficient approach, but it should work.
-                Queue<NetOutClientMessageQueueItem> tempQueue = new Queue<NetOutClientMessageQueueItem>();
+                Queue<T> tempQueue = new Queue<T>();
 
                 while (queue.Count > 0)
                 {

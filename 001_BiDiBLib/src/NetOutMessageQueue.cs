@@ -11,9 +11,9 @@ namespace BiDiBLib
         public byte[] msg = new byte[64];
     }
 
-    public class NetOutMessageQueue<NetOutMessageQueueItem>
+    public class NetOutMessageQueue<T>
     {
-        private Queue<NetOutMessageQueueItem> MessageQueueNetOut = new Queue<NetOutMessageQueueItem>();
+        private Queue<T> MessageQueueNetOut = new Queue<T>();
 
         private EventWaitHandle FWaitHandle;
         private object LockObject = new object();
@@ -51,7 +51,7 @@ namespace BiDiBLib
             FWaitHandle.Set();
         }
 
-        public void Submit(NetOutMessageQueueItem msg)
+        public void Submit(T msg)
         {
             lock (LockObject)
             {
@@ -61,7 +61,7 @@ namespace BiDiBLib
             OnEnqueued();
         }
 
-        public NetOutMessageQueueItem GetMessage()
+        public T GetMessage()
         {
 
             if (IsBlocking)
@@ -69,13 +69,13 @@ namespace BiDiBLib
                 FWaitHandle.WaitOne();
             }
 
-            NetOutMessageQueueItem o = default(NetOutMessageQueueItem);
+            T o = default(T);
 
             lock (LockObject)
             {
                 if (MessageQueueNetOut.Count > 0)
                 {
-                    o = (NetOutMessageQueueItem)MessageQueueNetOut.Dequeue();
+                    o = MessageQueueNetOut.Dequeue();
                 }
 
                 if ((IsBlocking) && (MessageQueueNetOut.Count < 1))
@@ -102,7 +102,7 @@ namespace BiDiBLib
             }
         }
 
-        public void Clear(Func<NetOutMessageQueueItem, bool> removalCriterion)
+        public void Clear(Func<T, bool> removalCriterion)
         {
             lock (LockObject)
             {
@@ -110,12 +110,12 @@ namespace BiDiBLib
             }
         }
 
-        private static void Clear(Queue<NetOutMessageQueueItem> queue)
+        private static void Clear(Queue<T> queue)
         {
             queue.Clear();
         }
 
-        static void Clear(Queue<NetOutMessageQueueItem> queue, Func<NetOutMessageQueueItem, bool> removalCriterion)
+        static void Clear(Queue<T> queue, Func<T, bool> removalCriterion)
         {
             if (removalCriterion == null)
             {
@@ -124,7 +124,7 @@ namespace BiDiBLib
             else
             {
                 // Probably not the most efficient approach, but it should work.
-                Queue<NetOutMessageQueueItem> tempQueue = new Queue<NetOutMessageQueueItem>();
+                Queue<T> tempQueue = new Queue<T>();
 
                 while (queue.Count > 0)
                 {
