@@ -86,8 +86,6 @@ namespace BiDiBLib
         {
             // InterNetwork: ist vermutlich IPv4
             // Create the listen socket...
-            IPEndPoint ipep = new IPEndPoint(IPAddress.Any, 0);
-            System.Net.EndPoint ep = (System.Net.EndPoint)ipep;
             System.Net.IPAddress ipa = System.Net.IPAddress.Parse(Interface_IPAdress);
             ReadMsgXML();
             CreateLookup32();
@@ -101,7 +99,7 @@ namespace BiDiBLib
 
             ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             ServerIPEP = new IPEndPoint(ipa, _udp_port);
-            ServerEP = (EndPoint)ServerIPEP;
+            ServerEP = ServerIPEP;
             ClientSocket.Connect(ServerEP);
 
             ClientSocket.BeginReceiveFrom(clientdata, 0, clientdata.Length, SocketFlags.None, ref ServerEP, new AsyncCallback(this.OnReceiveClient), null);
@@ -124,14 +122,14 @@ namespace BiDiBLib
         public string MakeMsgOutInStr(byte[] msg, string startstr)
         {
             string mystr = startstr;
-            bool stillgoing = false;
+            bool done = false;
             bool firstdone = false;
             bool lengthvalid = false;
             byte msglength;
             byte[] tmp_msg = new byte[64];
             int i = 4; int j = 0; int msgnr = 1;
 
-            while ((!stillgoing) && (i < msg.Length))
+            while ((!done) && (i < msg.Length))
             {
                 if (((firstdone) && (msg[i] != 254)))
                 {
@@ -141,7 +139,7 @@ namespace BiDiBLib
                         msglength = (byte)(msg[i] + 2); // Länge des byte arrays
                         tmp_msg = new byte[msglength];
                         lengthvalid = true;
-                        tmp_msg[j] = (byte)(msg[i]);
+                        tmp_msg[j] = msg[i];
                     }
 
                     if (j >= tmp_msg[0])
@@ -155,7 +153,7 @@ namespace BiDiBLib
                         tmp_msg[j++] = msg[i];
                     }
                 }
-                if (((msg[i + 1] == 254)) && (firstdone)) stillgoing = true;
+                if (((msg[i + 1] == 254)) && (firstdone)) done = true;
                 if ((msg[i] == 254) && (!(firstdone))) firstdone = true;
                 i++;
             }
@@ -286,8 +284,7 @@ namespace BiDiBLib
                 // SendMsgBuffer sets LastGoodSequence to the last message it passes on.
                 if ((sequence_in - LastGoodSequence) <= 1)
                 {
-                    int i = 0;
-                    PutToMsgBuffer(i, clientdata);
+                    PutToMsgBuffer(0, clientdata);
                     SendMsgBuffer(adr);
                 }
                 else
@@ -398,24 +395,24 @@ namespace BiDiBLib
                 var val = lookup32[bytes[i]];
                 result[3*i] = (char)val;
                 result[3*i + 1] = (char)(val >> 16);
-                result[3*i + 2] = (char)(' ');
+                result[3*i + 2] = ' ';
             }
             return new string(result);
         }
 
         private void SendMsgBuffer(byte[] _adr)
         {
-            string Adress = "IN --- : Net > Client";
+            string mname = "IN --- : Net > Client";
             int j = 0;
             while ((j < 10) && (MsgBuffer[j][0] != 254))
             {
                 byte[] _buffer = new byte[MsgBuffer[j][0]];
                 LastGoodSequence = SequenceBuffer[j];
                 Buffer.BlockCopy(MsgBuffer[j], 1, _buffer, 0, MsgBuffer[j][0]);
-                this.OnNewMessage(adr, Adress, _buffer);
+                this.OnNewMessage(adr, mname, _buffer);
                 if ((session_key_main == 0) && (BiDiBClientHandler == false))
                 {
-                    this.OnNewMessage(adr, Adress, _buffer);
+                    this.OnNewMessage(adr, mname, _buffer);
                 }
                 MsgBuffer[j][0] = 254; j++;
             }
@@ -427,7 +424,7 @@ namespace BiDiBLib
         {
             bool firstdone = false;
             int j = 1;
-            SequenceBuffer[bufferindex] = (int)msg[2] * 256 + (int)msg[3];
+            SequenceBuffer[bufferindex] = msg[2] * 256 + msg[3];
             for (int i = 4; i < msg.Length; i++)
             {
                 if ((msg[i] == 254) && (firstdone)) { MsgBuffer[bufferindex][j++] = msg[i]; break; }
@@ -457,7 +454,7 @@ namespace BiDiBLib
             {
                 if (MSGNode.Attributes["Message"] != null)
                 {
-                    BiDiBClientMSGString = Convert.ToString(MSGNode.Attributes["Message"].Value);
+                    BiDiBClientMSGString = MSGNode.Attributes["Message"].Value;
                 }
             }
             else

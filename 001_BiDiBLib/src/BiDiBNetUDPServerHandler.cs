@@ -72,8 +72,7 @@ namespace BiDiBLib
         public void BiDiBNetServerHandler()
         {
             string str;
-            IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint tmpRemote = (EndPoint)sender;
+            EndPoint tmpRemote = new IPEndPoint(IPAddress.Any, 0);
             IPAddress MyIpAddr = IPAddress.Parse(Interface_IPAdress);
             ReadMsgXML();
             ClientConected = false;
@@ -115,8 +114,7 @@ namespace BiDiBLib
         {
             bool doasync = true;
             string msgstr;
-            IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint tmpRemote = (EndPoint)sender;
+            EndPoint tmpRemote = new IPEndPoint(IPAddress.Any, 0);
             try
             {
                 ServerSocket.EndReceiveFrom(ar, ref tmpRemote);
@@ -134,7 +132,7 @@ namespace BiDiBLib
             }
             if (!ClientConected)
             {
-                ClientEP = (IPEndPoint)tmpRemote;
+                ClientEP = tmpRemote;
                 ClientConected = true;
                 // the client's first datagram tells where its sequence numbers start
                 LastGoodSequence = serverdata[2] * 256 + serverdata[3] - 1;
@@ -159,9 +157,8 @@ namespace BiDiBLib
                         int sequence_diff = sequence_in - LastGoodSequence;
                         if (sequence_diff <= 1)
                         {
-                            sequence_diff = 0;
                             LastGoodSequence = sequence_in - 1;
-                            PutToMsgBuffer(sequence_diff, serverdata);
+                            PutToMsgBuffer(0, serverdata);
                             SendMsgBuffer(adr);
                         }
                         else if (sequence_diff <= MsgBuffer.Length)
@@ -450,7 +447,6 @@ namespace BiDiBLib
         }
         public void SendMessageToNet(byte len, byte[] msgb, bool log, bool sim)
         {
-            int i;
             int stelle = 0;
             int j;
             int n = 0;
@@ -461,8 +457,6 @@ namespace BiDiBLib
             netmsg[n++] = (byte)(session_key_main - 256 * netmsg[n - 1]);
             netmsg[n++] = (byte)(sequence_out / 256);
             netmsg[n++] = (byte)(sequence_out - 256 * netmsg[n - 1]);
-            BN = 0;
-            i = msgb[0];
             netmsg[n++] = 0xfe;
             for (j = 0; j < len; j++)
             {
@@ -526,7 +520,7 @@ namespace BiDiBLib
             if (node != null)
             {
                 if (node.Attributes["Message"] != null)
-                    outstr = Convert.ToString(node.Attributes["Message"].Value);
+                    outstr = node.Attributes["Message"].Value;
             }
             else
             {
