@@ -222,8 +222,6 @@ namespace BiDiBLib
             vi = new VendorInfo();
             di = new List<DecoderInfo>();
 
-            bNewVendor = false;
-
             iDecId = 0;
             if (ComesFrom == "User") { iDecId = 10000; }
 

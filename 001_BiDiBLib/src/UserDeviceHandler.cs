@@ -104,7 +104,6 @@ namespace BiDiBLib
             UserDeviceInfo newInfo;
             
             _UserDeviceFile = Folder + FileName;
-            _UserDeviceFile = Folder + FileName;
 
             UserDeviceList.Clear();
             // TempUDL gathers the parsed entries before sorting; clearing it stops a second call
