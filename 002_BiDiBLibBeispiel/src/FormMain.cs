@@ -34,12 +34,12 @@ namespace BiDiBLibBeispiel
             GlobalConfig.LogWindow = 0;
 
             // Init of XML-Config-Handling
-            string tt;
-            string ff;
-            tt = AppDomain.CurrentDomain.BaseDirectory + @"UserData\config\";
-            ff = "GlobalConfig.bidibc";
-            RTBLog.Text = RTBLog.Text + tt + @" - " + ff + "\n";
-            ConfigHandler.OpenXML(tt, ff);
+            string configdir;
+            string configfile;
+            configdir = AppDomain.CurrentDomain.BaseDirectory + @"UserData\config\";
+            configfile = "GlobalConfig.bidibc";
+            RTBLog.Text = RTBLog.Text + configdir + @" - " + configfile + "\n";
+            ConfigHandler.OpenXML(configdir, configfile);
             BiDiBMsg.BiDiBSerPort.ComPort = ConfigHandler.GetConfigStringValue("Comport","COM5");
             int brate = ConfigHandler.GetConfigIntValue("Baudrate",115200);
 
@@ -59,8 +59,7 @@ namespace BiDiBLibBeispiel
         public void ProcessMSG()
         {
             int j;
-            int msgi, l, k, rt;
-            byte[] a = new byte[64];
+            int msgi, rt;
             byte[] prm = new byte[4];
             string ss;
 
@@ -102,8 +101,7 @@ namespace BiDiBLibBeispiel
                 {
                     j = msgi;
                     GlobalMsg.MsgStart = msgi;
-                    l = msgi++;
-                    GlobalMsg.MsgLen = BiDiBMsg.MsgFiFo[BiDiBMsg.MsgTail][l];
+                    GlobalMsg.MsgLen = BiDiBMsg.MsgFiFo[BiDiBMsg.MsgTail][msgi++];
                     prm[0] = GlobalMsg.MsgAdr1 = BiDiBMsg.MsgFiFo[BiDiBMsg.MsgTail][msgi++];
                     prm[1] = GlobalMsg.MsgAdr2 = 0;
                     prm[2] = GlobalMsg.MsgAdr3 = 0;
