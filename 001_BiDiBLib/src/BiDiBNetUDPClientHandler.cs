@@ -470,10 +470,10 @@ namespace BiDiBLib
         private void ReadMsgXML()
         {
 
-            string localconfigfilename = AppDomain.CurrentDomain.BaseDirectory + "data\\Messages.bidib";
-            if (System.IO.File.Exists(localconfigfilename))
+            string messagesxmlpath = AppDomain.CurrentDomain.BaseDirectory + "data\\Messages.bidib";
+            if (System.IO.File.Exists(messagesxmlpath))
             {
-                MessagesXML.Load(localconfigfilename);
+                MessagesXML.Load(messagesxmlpath);
             }
         }
 
